@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+
+namespace Zalnovel.Tools.Hnc.Generator
+{
+    /// <summary>
+    /// Ordered message parameters; both constructors leave Parameters non-null.
+    /// </summary>
+    class MessageParamList
+    {
+        public List<MessageParam> Parameters { get; set; }
+        /// <summary>
+        /// Starts with exactly one entry: expr, stored as given.
+        /// </summary>
+        public MessageParamList(MessageParam expr)
+        {
+            Parameters = new List<MessageParam>();
+            Parameters.Add(expr);
+        }
+        public MessageParamList()
+        {
+            Parameters = new List<MessageParam>();
+        }
+    }
+}
