@@ -11,7 +11,7 @@ namespace Zalnovel.Tools.Hnc.Generator
     internal class FunctionsIndex
     {
         private readonly Dictionary<string, OverloadGroup> Functions = new Dictionary<string, OverloadGroup>();
-        private readonly HashSet<string> ImportedNamespaces = new HashSet<string>();
+        internal readonly HashSet<string> ImportedNamespaces = new HashSet<string>();
         private readonly Namespace FRoot = new Namespace();
 
         internal bool Has(string p)
@@ -76,9 +76,7 @@ namespace Zalnovel.Tools.Hnc.Generator
         /// </summary>
         internal void GenerateLibFile(string libfile)
         {
-            // OpenWrite does not truncate, so a shorter output leaves old trailing bytes from an
-            // existing file.
-            using (var w = new BinaryWriter(File.OpenWrite(libfile)))
+            using (var w = new BinaryWriter(File.Create(libfile)))
             {
                 w.Write(Functions.Count);
                 foreach (var f in Functions.Values)
@@ -154,8 +152,7 @@ namespace Zalnovel.Tools.Hnc.Generator
         public void GeneratePdb(string pdbfile)
         {
             Console.WriteLine("[HNC] Writing " + pdbfile);
-            // Opened with OpenWrite, so it does not truncate an existing longer file.
-            using (TextWriter w = new StreamWriter(File.OpenWrite(pdbfile)))
+            using (TextWriter w = new StreamWriter(File.Create(pdbfile)))
             {
                 foreach (var f in Functions.Values)
                 {

@@ -93,7 +93,7 @@ namespace Zalnovel.Tools.Hnc.Generator
         static readonly Stack<MessageParam> MessageParams = new Stack<MessageParam>();
         static readonly Stack<bool> Modifiers = new Stack<bool>();
         public static MessagesSegment Segment { get; set; }
-        static readonly HashSet<string> ImportedNamespaces = new HashSet<string>();
+        static readonly HashSet<string> ImportedNamespaces = Index.ImportedNamespaces;
         static int VarCounter = 0;
     }
     #endregion
@@ -237,8 +237,8 @@ namespace Zalnovel.Tools.Hnc.Generator
                     Typedefs.Push(new Typedef(TypeAliases.Pop(), Types.Pop()));
                     break;
                 case 22:// use_stmt
-                    // Only the namespace name is recorded. The set ignores a duplicate use of the
-                    // same namespace.
+                    // The namespace name joins the index's imported namespaces, which calls are
+                    // resolved against. The set ignores a duplicate use of the same namespace.
                     ImportedNamespaces.Add(NamespaceNames.Pop());
                     break;
                 case 23: TypeAliases.Push(Arguments.Pop()); break;//type
@@ -389,7 +389,7 @@ namespace Zalnovel.Tools.Hnc.Generator
                         // reset, so every name is unique for the whole run.
                         var iterator = NewLocalVariable();
 
-                        var v1 = new VariableExpression(iterator);
+                        var v1 = TypeManager.Query(iterator);
                         var blk = new CodeBlock(
                             new OperatorExpression(
                                     FunctionKind.Assign,
@@ -413,8 +413,8 @@ namespace Zalnovel.Tools.Hnc.Generator
                         // This lowers an indexed foreach. It stores the collection in a temporary,
                         // sets the index temporary to uint32 0, and stores the Length in a third
                         // temporary. It loops while index < length, and each pass assigns the
-                        // element Get(collection, index) to the loop variable before running the
-                        // body.
+                        // element Get(collection, index) to the loop variable, runs the body and
+                        // then increments the index.
                         var type = Types.Pop();
                         var identifier = Variables.Pop();
                         var loop = Operators.Pop();
@@ -426,9 +426,9 @@ namespace Zalnovel.Tools.Hnc.Generator
                         var ind_1 = NewLocalVariable();
                         var ind_2 = NewLocalVariable();
                         var maxind = NewLocalVariable();
-                        var v1 = new VariableExpression(ind_1);
-                        var v2 = new VariableExpression(ind_2);
-                        var v3 = new VariableExpression(maxind);
+                        var v1 = TypeManager.Query(ind_1);
+                        var v2 = TypeManager.Query(ind_2);
+                        var v3 = TypeManager.Query(maxind);
                         var block = new CodeBlock(
                             new OperatorExpression(FunctionKind.Assign, max, v1));
                             block.Items.Add(new OperatorExpression(FunctionKind.Assign,
@@ -440,6 +440,8 @@ namespace Zalnovel.Tools.Hnc.Generator
                         var blk = new CodeBlock(
                             new OperatorExpression(FunctionKind.Assign, new OperatorExpression(FunctionKind.Get,v1,v2),new VariableExpression(identifier)));
                         blk.Items.Add(loop);
+                        blk.Items.Add(new OperatorExpression(FunctionKind.Assign,
+                            new OperatorExpression(FunctionKind.IncPrefix, v2), v2));
 
                         block.Items.Add(new WhileExpression(
                             new OperatorExpression(FunctionKind.Less,
@@ -1128,6 +1130,7 @@ namespace Zalnovel.Tools.Hnc.Generator
         /// </summary>
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Segment = new MessagesSegment();
             
             global::System.Console.WriteLine("Loading: {0}", args[0]);
@@ -1173,7 +1176,7 @@ namespace Zalnovel.Tools.Hnc.Generator
             }
             try
             {
-                var dir = Path.GetDirectoryName(args[1]);
+                var dir = Path.GetDirectoryName(Path.GetFullPath(args[1]));
                 // The message definitions live next to the output file. They are read if present,
                 // and written back only when the segment has content.
                 var localDefs = Path.DirectorySeparatorChar + "messages.hdef";
