@@ -766,7 +766,8 @@ namespace Zalnovel.Tools.Hnc.Generator
                         var v = i as IfExpression;
 
                         StaticLink(parent, v.Condition, index);
-                        StaticLink(parent, v.Then, index);
+                        if (v.Then != null)
+                            StaticLink(parent, v.Then, index);
                         if (v.Else != null)
                             StaticLink(parent, v.Else, index);
                         break;

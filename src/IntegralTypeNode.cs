@@ -26,8 +26,7 @@ namespace Zalnovel.Tools.Hnc.Generator
     }
 
     /// <summary>
-    /// Reports TypeKind.Integral, so EncodeArgType writes it as 1, and it is not an
-    /// IntegralTypeNode, so no name follows it.
+    /// Reports TypeKind.Integral, so EncodeArgType writes it as 1, followed by its name.
     /// </summary>
     internal class ContainerTypeNode : Entity, ITypeNode
     {

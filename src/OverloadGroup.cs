@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Zalnovel.Model;
 
 namespace Zalnovel.Tools.Hnc.Generator
 {
@@ -91,10 +92,9 @@ namespace Zalnovel.Tools.Hnc.Generator
                     w.Write(f.Arguments.Count);
                     foreach (var arg in f.Arguments)
                     {
-                        // A ContainerTypeNode encodes as 1 without a name, which LoadLib would
-                        // misread.
+                        // A ContainerTypeNode also encodes as 1, so its name follows too.
                         w.Write(EncodeArgType(arg.ArgType));
-                        if (arg.ArgType is IntegralTypeNode inod) w.Write(inod.Name);
+                        if (arg.ArgType is Entity named) w.Write(named.Name);
                     }
                 }
                 else w.Write(0);
@@ -166,7 +166,7 @@ namespace Zalnovel.Tools.Hnc.Generator
         }
 
         /// <summary>
-        /// Only integral types compare by name; two list types, or any other kinds, are never
+        /// Integral types compare by name and two list types are equal; any other kinds are never
         /// equal.
         /// </summary>
         private bool IsEqual(ITypeNode t1, ITypeNode t2)
@@ -176,7 +176,7 @@ namespace Zalnovel.Tools.Hnc.Generator
             if (t1.Kind != t2.Kind) return false;
             if (t1 is IntegralTypeNode itn1 && t2 is IntegralTypeNode itn2)
                 return itn1.Name == itn2.Name;
-            return false;
+            return t1.Kind == TypeKind.List;
         }
 
 

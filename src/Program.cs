@@ -1207,9 +1207,10 @@ namespace Zalnovel.Tools.Hnc.Generator
             }
             catch (System.Exception ex)
             {
-                // Any failure during building or writing is only printed, and Main then returns
-                // normally. Files written before the failure remain on disk.
+                // Any failure during building or writing is printed and ends the run with exit
+                // code 1. Files written before the failure remain on disk.
                 global::System.Console.WriteLine("[FATAL] Hnc Failed:" + ex.ToString());
+                global::System.Environment.ExitCode = 1;
             }
             
 

@@ -76,10 +76,10 @@ namespace Zalnovel.Tools.Hnc.Generator
         public override string ToString()
         {
             var argsString = "";
-            // Arguments must be non-null here. The constructor taking only a function leaves it
-            // null.
-            foreach (var a in Arguments)
-                argsString += "," + a.ToString();
+            // The constructor taking only a function leaves Arguments null.
+            if (Arguments != null)
+                foreach (var a in Arguments)
+                    argsString += "," + a.ToString();
 
             // Drops the leading comma: ",a,b" becomes "a,b". No arguments gives "()".
             if (argsString.Length > 0)

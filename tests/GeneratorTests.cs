@@ -20,6 +20,7 @@ public class GeneratorTests
     {
         var dir = NewFolder();
         Assert.Equal(AddAsm, Compile(dir, "out", AddRules, "add a b a b", []));
+        Assert.Equal(0, ExitCode);
         Assert.Equal("add\n  0\n    int32\n    int32\n", File.ReadAllText(Path.Combine(dir, "out.hdb")));
         Assert.True(File.Exists(Path.Combine(dir, "out.hlib")));
     }
@@ -181,5 +182,6 @@ public class GeneratorTests
         Assert.Contains("[FATAL] Unsupported rule 999", Run(dir, "unknown.rules", "unknown.asm"));
         Write(Path.Combine(dir, "empty.rules"), "39", "");
         Assert.Contains("[FATAL] Hnc Failed:", Run(dir, "empty.rules", "empty.asm"));
+        Assert.Equal(1, ExitCode);
     }
 }

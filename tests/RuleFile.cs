@@ -39,6 +39,9 @@ static class RuleFile
         }
     }
 
+    /// <summary>The exit code of the last run.</summary>
+    public static int ExitCode { get; private set; }
+
     /// <summary>Runs the generator in dir; returns what it printed.</summary>
     public static string Run(string dir, params string[] args)
     {
@@ -48,6 +51,7 @@ static class RuleFile
         using var p = Process.Start(start)!;
         var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
+        ExitCode = p.ExitCode;
         return output;
     }
 
