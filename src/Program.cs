@@ -359,20 +359,19 @@ namespace Zalnovel.Tools.Hnc.Generator
                     Operators.Push(CompositeOperators.Pop());break;
                 case 64://if_else
                     {
-                        // The else branch was reduced last, so it is popped first into iff. The
-                        // then branch comes off second into els. Both are handed to IfExpression
-                        // in this popped order.
+                        // The else branch was reduced last, so it is popped first, and the then
+                        // branch comes off second.
                         var cond = Expressions.Pop();
-                        var iff = Operators.Pop();
-                        var els = Operators.Pop();
-                        Operators.Push(new IfExpression(cond, els, iff));
+                        var elseBranch = Operators.Pop();
+                        var thenBranch = Operators.Pop();
+                        Operators.Push(new IfExpression(cond, thenBranch, elseBranch));
                     }
                     break;
                 case 65://if
                     {
                         var cond = Expressions.Pop();
-                        var iff = Operators.Pop();
-                        Operators.Push(new IfExpression(cond, iff));
+                        var thenBranch = Operators.Pop();
+                        Operators.Push(new IfExpression(cond, thenBranch));
                     }
                     break;
                 case 66: //foreach
@@ -382,7 +381,7 @@ namespace Zalnovel.Tools.Hnc.Generator
                         // dereferenced temporary to the loop variable and runs the body, and the
                         // loop stops when the temporary equals null. Advancing the temporary is
                         // left to the body and to the "mfi" iterator semantics.
-                        var max = Op15.Pop();
+                        var collection = Op15.Pop();
                         var loop = Operators.Pop();
                         var identifier = Variables.Pop();
                         // Temporaries are named "@1", "@2" and so on from a counter that is never
@@ -393,7 +392,7 @@ namespace Zalnovel.Tools.Hnc.Generator
                         var blk = new CodeBlock(
                             new OperatorExpression(
                                     FunctionKind.Assign,
-                                    new CallExpression(new ValueExpression("mfi",new IntegralTypeNode("auto")), max),
+                                    new CallExpression(new ValueExpression("mfi",new IntegralTypeNode("auto")), collection),
                                     v1));
                         var block = new CodeBlock(
                                 new OperatorExpression(FunctionKind.Assign,new OperatorExpression(FunctionKind.Deref,v1),new VariableExpression(identifier)));
@@ -418,19 +417,19 @@ namespace Zalnovel.Tools.Hnc.Generator
                         var type = Types.Pop();
                         var identifier = Variables.Pop();
                         var loop = Operators.Pop();
-                        var max = Op15.Pop();
+                        var collection = Op15.Pop();
 
                         // The loop variable's declared type is registered before its uses are
                         // built.
                         TypeManager.Add(identifier, type);
-                        var ind_1 = NewLocalVariable();
-                        var ind_2 = NewLocalVariable();
-                        var maxind = NewLocalVariable();
-                        var v1 = TypeManager.Query(ind_1);
-                        var v2 = TypeManager.Query(ind_2);
-                        var v3 = TypeManager.Query(maxind);
+                        var items = NewLocalVariable();
+                        var index = NewLocalVariable();
+                        var length = NewLocalVariable();
+                        var v1 = TypeManager.Query(items);
+                        var v2 = TypeManager.Query(index);
+                        var v3 = TypeManager.Query(length);
                         var block = new CodeBlock(
-                            new OperatorExpression(FunctionKind.Assign, max, v1));
+                            new OperatorExpression(FunctionKind.Assign, collection, v1));
                             block.Items.Add(new OperatorExpression(FunctionKind.Assign,
                                                                 new ValueExpression("0", new IntegralTypeNode("uint32")),
                                                                 v2));
@@ -461,12 +460,12 @@ namespace Zalnovel.Tools.Hnc.Generator
                         var loop = Operators.Pop();
                         var step = Op14.Pop();
                         var cond = Op14.Pop();
-                        var max = Op15.Pop();
+                        var start = Op15.Pop();
 
                         TypeManager.Add(identifier, type);
                         var block = new CodeBlock(
                             new OperatorExpression(FunctionKind.Assign,
-                                                    max,
+                                                    start,
                                                     new VariableExpression(identifier)));
                         var floop = new CodeBlock(loop);
                         floop.Items.Add(step);
@@ -484,7 +483,7 @@ namespace Zalnovel.Tools.Hnc.Generator
                         var step = Op14.Pop();
                         var loop = Op14.Pop();
                         var cond = Op14.Pop();
-                        var max = Op15.Pop();
+                        var start = Op15.Pop();
 
                         TypeManager.Add(identifier, type);
                         // Unlike rule 68, the target is resolved through TypeManager.Query rather
@@ -492,7 +491,7 @@ namespace Zalnovel.Tools.Hnc.Generator
                         // first.
                         var block = new CodeBlock(
                             new OperatorExpression(FunctionKind.Assign,
-                                                    max,
+                                                    start,
                                                     TypeManager.Query(identifier)));
                         var floop = new CodeBlock(loop);
                         floop.Items.Add(step);
@@ -510,12 +509,12 @@ namespace Zalnovel.Tools.Hnc.Generator
                         var loop = Op14.Pop();
                         var pre = Op14.Pop();
                         var cond = Op14.Pop();
-                        var max = Op15.Pop();
+                        var start = Op15.Pop();
 
                         TypeManager.Add(identifier, type);
                         var block = new CodeBlock(
                             new OperatorExpression(FunctionKind.Assign,
-                                                    max,
+                                                    start,
                                                     TypeManager.Query(identifier)));
                         var floop = new CodeBlock(pre);
                         floop.Items.Add(loop);
@@ -642,9 +641,9 @@ namespace Zalnovel.Tools.Hnc.Generator
                         // In the ternary form, the false branch was reduced last and is popped
                         // first, then the true branch. IfExpression receives (condition, true
                         // branch, false branch).
-                        var high = Op14.Pop();
-                        var low = Op14.Pop();
-                        Op15.Push(new IfExpression(expr, low, high));
+                        var whenFalse = Op14.Pop();
+                        var whenTrue = Op14.Pop();
+                        Op15.Push(new IfExpression(expr, whenTrue, whenFalse));
                     }
                     break;
                 case 92:
@@ -653,12 +652,12 @@ namespace Zalnovel.Tools.Hnc.Generator
                         // result is the fallback, otherwise it is the checked value. The checked
                         // expression is used twice in the tree, once in the test and once as the
                         // result.
-                        var low = Op14.Pop();
+                        var fallback = Op14.Pop();
                         var check = Op14.Pop();
                         Op15.Push(new IfExpression(
                                         new OperatorExpression(
                                             FunctionKind.Equals, check, new ValueExpression("null", new IntegralTypeNode("any"))),
-                                        low,
+                                        fallback,
                                         check));
                     }
                     break;
@@ -666,7 +665,7 @@ namespace Zalnovel.Tools.Hnc.Generator
                     Op14.Push(Op13.Pop());
                     break;
                 case 94: //car_add
-                    // At this level and at rule 581 the operands are passed left first, then
+                    // At this level and at rule 96 the operands are passed left first, then
                     // right.
                     Op14.Push(new OperatorExpression(FunctionKind.Add, Op14.Pop(), Op13.Pop()));
                     break;
@@ -942,9 +941,9 @@ namespace Zalnovel.Tools.Hnc.Generator
                     {
                         // The variable name was read after the type name, so it is popped first.
                         // The lookup key has the form "<Type.name>", for example "<Point.p>".
-                        var var = Arguments.Pop();
+                        var name = Arguments.Pop();
                         var type = Arguments.Pop();
-                        Op1.Push(TypeManager.Query("<" + type + "." + var + ">"));
+                        Op1.Push(TypeManager.Query("<" + type + "." + name + ">"));
                         break;
                     }
                 case 161://construct_object
