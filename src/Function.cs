@@ -131,9 +131,9 @@ namespace Zalnovel.Tools.Hnc.Generator
                                 case "vector":
                                     // A vector of byte or uint8 is created with "append 0" instead
                                     // of "toarray 0".
-                                    bool ismap = (ctype.TypeParam is IntegralTypeNode t) && (t.Name == "byte" || t.Name == "uint8");
+                                    bool isByteVector = (ctype.TypeParam is IntegralTypeNode t) && (t.Name == "byte" || t.Name == "uint8");
 
-                                    if (ismap)
+                                    if (isByteVector)
                                         AddInstruction(ref result, "append", 0);
                                     else
                                         AddInstruction(ref result, "toarray", 0);
@@ -366,11 +366,9 @@ namespace Zalnovel.Tools.Hnc.Generator
                     {
                         var v = i as ConstantStringExpression;
 
-                        var vname = v.Value;
-
                          // The string is wrapped in quotes without escaping, so an embedded quote
                          // ends up in the output as is.
-                         AddInstruction(ref result, "push", "\"" + vname + "\"");
+                         AddInstruction(ref result, "push", "\"" + v.Value + "\"");
                         break;
                     }
                 case ExpressionKind.Return:
@@ -752,9 +750,7 @@ namespace Zalnovel.Tools.Hnc.Generator
                             StaticLink(parent, v.Arguments, index);
                         }
 
-                        var prevvalue = v.FunctionName;
-
-                        System.Console.WriteLine("Static linking " + prevvalue);
+                        System.Console.WriteLine("Static linking " + v.FunctionName);
                         v.FunctionName = index.StaticLink(parent, v);
 
                         System.Console.WriteLine("Was set to " + v.FunctionName);

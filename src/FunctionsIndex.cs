@@ -49,25 +49,25 @@ namespace Zalnovel.Tools.Hnc.Generator
         /// namespace, then each imported namespace, then the parent namespace. With a null context
         /// the bare name is returned unresolved.
         /// </summary>
-        internal string StaticLink(Namespace context, CallExpression block)
+        internal string StaticLink(Namespace context, CallExpression call)
         {
-            var name = block.FunctionName;
+            var name = call.FunctionName;
             if (context == null) return name;
             // A bare name that already matches a qualified key wins over the context-qualified
             // form.
-            if (Functions.TryGetValue(name, out var list)) return list.SelectOverload(block.Arguments);
+            if (Functions.TryGetValue(name, out var list)) return list.SelectOverload(call.Arguments);
 
             name = context.QualifiedName() + "." + name;
-            if (Functions.TryGetValue(name, out list)) return list.SelectOverload(block.Arguments);
+            if (Functions.TryGetValue(name, out list)) return list.SelectOverload(call.Arguments);
             // HashSet order is unspecified, so when several imported namespaces define the same
             // name, which one wins is not fixed.
             foreach (var ns in ImportedNamespaces)
             {
-                name = ns + "." + block.FunctionName;
-                if (Functions.TryGetValue(name, out list)) return list.SelectOverload(block.Arguments);
+                name = ns + "." + call.FunctionName;
+                if (Functions.TryGetValue(name, out list)) return list.SelectOverload(call.Arguments);
             }
 
-            return StaticLink(context.Parent, block);
+            return StaticLink(context.Parent, call);
         }
 
         /// <summary>

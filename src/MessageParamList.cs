@@ -9,12 +9,12 @@ namespace Zalnovel.Tools.Hnc.Generator
     {
         public List<MessageParam> Parameters { get; set; }
         /// <summary>
-        /// Starts with exactly one entry: expr, stored as given.
+        /// Starts with exactly one entry: parameter, stored as given.
         /// </summary>
-        public MessageParamList(MessageParam expr)
+        public MessageParamList(MessageParam parameter)
         {
             Parameters = new List<MessageParam>();
-            Parameters.Add(expr);
+            Parameters.Add(parameter);
         }
         public MessageParamList()
         {
